@@ -24,6 +24,7 @@ struct hotkey
 };
 
 static Display *display;
+static pthread_t reader;
 static pthread_mutex_t hotkeys_lock = PTHREAD_MUTEX_INITIALIZER;
 static struct hotkey hotkeys[MAX_HOTKEYS];
 static int hotkey_count;
@@ -80,6 +81,11 @@ static void *read_key_presses(void *unused)
         // RegisterHotKey's own XSync; the timeout picks up events queued by a read made there.
         poll(&connection, 1, 100);
         pthread_mutex_lock(&hotkeys_lock);
+        if (hotkey_count == 0)
+        {
+            pthread_mutex_unlock(&hotkeys_lock);
+            return NULL;
+        }
         while (XPending(display) > 0)
         {
             XEvent event;
@@ -95,47 +101,45 @@ static void *read_key_presses(void *unused)
         }
         pthread_mutex_unlock(&hotkeys_lock);
     }
-    return NULL;
 }
 
 int RegisterHotKey(void *hWnd, int id, unsigned int fsModifiers, unsigned int vk)
 {
     pthread_mutex_lock(&hotkeys_lock);
-    int registered = 0;
+    // A connection of its own keeps clear of Mono's. It and its reader thread live only while a
+    // hotkey is registered, so that no thread of this file is left reading when the process ends.
     if (display == NULL)
     {
-        // A connection of its own, read by a thread of its own, keeps clear of Mono's.
         display = XOpenDisplay(NULL);
-        pthread_t reader;
-        if (display == NULL || pthread_create(&reader, NULL, read_key_presses, NULL) != 0)
-        {
-            display = NULL;
-            pthread_mutex_unlock(&hotkeys_lock);
-            return 0;
-        }
     }
     // A letter's or digit's virtual key code is its upper-case ASCII code, which is its keysym too.
-    KeyCode keycode = XKeysymToKeycode(display, vk);
+    KeyCode keycode = display != NULL ? XKeysymToKeycode(display, vk) : 0;
     unsigned int modifiers = ((fsModifiers & MOD_ALT) ? Mod1Mask : 0)
         | ((fsModifiers & MOD_CONTROL) ? ControlMask : 0)
         | ((fsModifiers & MOD_SHIFT) ? ShiftMask : 0);
+    int registered = 0;
     if (keycode != 0 && hotkey_count < MAX_HOTKEYS)
     {
         XErrorHandler previous = XSetErrorHandler(catch_grab_error);
         grab_failed = 0;
         grab(keycode, modifiers, 1);
         XSync(display, False);
+        XSetErrorHandler(previous);
         if (grab_failed)
         {
             grab(keycode, modifiers, 0);
-            XSync(display, False);
         }
-        XSetErrorHandler(previous);
-        if (!grab_failed)
+        else if (hotkey_count > 0 || pthread_create(&reader, NULL, read_key_presses, NULL) == 0)
         {
             hotkeys[hotkey_count++] = (struct hotkey) { (Window)hWnd, id, keycode, modifiers };
             registered = 1;
         }
+    }
+    if (display != NULL && hotkey_count == 0)
+    {
+        // Closing the connection releases any grab made above.
+        XCloseDisplay(display);
+        display = NULL;
     }
     pthread_mutex_unlock(&hotkeys_lock);
     return registered;
@@ -156,6 +160,14 @@ int UnregisterHotKey(void *hWnd, int id)
             break;
         }
     }
+    int last = unregistered && hotkey_count == 0;
     pthread_mutex_unlock(&hotkeys_lock);
+    if (last)
+    {
+        // The reader thread ends once it sees no hotkey left; the connection closes after it.
+        pthread_join(reader, NULL);
+        XCloseDisplay(display);
+        display = NULL;
+    }
     return unregistered;
 }
