@@ -84,13 +84,16 @@ class PlainTextClipboard : Form
             BackColor = Color.White
         };
 
+        Icon icon = GetEmbeddedIcon();
         PictureBox iconBox = new PictureBox
         {
-            Image = GetEmbeddedIcon().ToBitmap(),
+            Image = icon.ToBitmap(),
             SizeMode = PictureBoxSizeMode.Zoom,
             Size = new Size(48, 48),
             Location = new Point(20, 20)
         };
+        // The picture is a copy, so the extracted icon's handle is released at once.
+        icon.Dispose();
 
         Label titleLabel = new Label
         {
@@ -169,6 +172,9 @@ class PlainTextClipboard : Form
         aboutForm.AcceptButton = okButton;
 
         aboutForm.ShowDialog();
+        // A form shown as a dialog is only hidden when it closes, so its controls and handles are
+        // released here.
+        aboutForm.Dispose();
     }
 
     static string GetVersionString()
@@ -264,14 +270,17 @@ class PlainTextClipboard : Form
             Opacity = 0
         };
 
+        Icon icon = GetEmbeddedIcon();
         PictureBox iconBox = new PictureBox
         {
-            Image = GetEmbeddedIcon().ToBitmap(),
+            Image = icon.ToBitmap(),
             SizeMode = PictureBoxSizeMode.Zoom,
             Size = new Size(32, 32),
             Location = new Point(15, 24),
             BackColor = Color.Transparent
         };
+        // The picture is a copy, so the extracted icon's handle is released at once.
+        icon.Dispose();
 
         Label titleLabel = new Label
         {
