@@ -12,7 +12,7 @@ class PlainTextClipboard : Form
     static extern bool UnregisterHotKey(IntPtr hWnd, int id);
 
     const int HOTKEY_ID = 1;
-    const uint MOD_CTRL = 0x0002;
+    const uint MOD_CONTROL = 0x0002;
     const uint MOD_ALT = 0x0001;
     const uint VK_T = 0x54;
 
@@ -51,7 +51,7 @@ class PlainTextClipboard : Form
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        if (!RegisterHotKey(this.Handle, HOTKEY_ID, MOD_CTRL | MOD_ALT, VK_T))
+        if (!RegisterHotKey(this.Handle, HOTKEY_ID, MOD_CONTROL | MOD_ALT, VK_T))
         {
             MessageBox.Show("Failed to register hotkey (Ctrl+Alt+T). It may be in use by another application.", 
                 "PlainTextClipboard", MessageBoxButtons.OK, MessageBoxIcon.Warning);
