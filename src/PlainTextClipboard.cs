@@ -401,10 +401,9 @@ class PlainTextClipboard : Form
     /// </summary>
     static void ShowToastAndExit(string message, ToolTipIcon tipIcon)
     {
-        Icon icon = GetEmbeddedIcon();
         NotifyIcon notifyIcon = new NotifyIcon
         {
-            Icon = icon,
+            Icon = GetEmbeddedIcon(),
             Visible = true,
             BalloonTipTitle = "PlainTextClipboard",
             BalloonTipText = message,
